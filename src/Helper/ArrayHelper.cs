@@ -134,7 +134,7 @@ namespace net.syreRa.Helper
             => (await sources).ForEach(selector);
 
         // JoinBy
-        public static string JoinBy<T>(this IEnumerable<T> list, string separator) => string.Join(separator, list);
+        public static string JoinBy<T>(this IEnumerable<T> list, string separator = ",") => string.Join(separator, list);
         public static string JoinBy<T>(this IEnumerable<T> list, char separator) => string.Join(separator, list);
 
         // 查找下标

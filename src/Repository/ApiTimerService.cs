@@ -11,10 +11,10 @@ namespace net.syreRa.Repository
     /// </summary>
     public class ApiTimerService : WebApi.Repository.EventQueueBackgroundService<WebApi.Filters.ApiTimerFilter.EventData>
     {
-        private readonly global::xBei.Redis.Extension.RedisClient redisClient;
+        private readonly global::syreRa.Redis.Extension.RedisClient redisClient;
 
         public ApiTimerService(
-            global::xBei.Redis.Extension.RedisClient redisClient
+            global::syreRa.Redis.Extension.RedisClient redisClient
             , WebApi.Repository.EventService eventService
             , Microsoft.Extensions.Logging.ILogger<WebApi.Filters.ApiTimerFilter> logger
         ) : base(eventService, logger)

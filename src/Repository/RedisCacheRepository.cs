@@ -8,7 +8,7 @@
 namespace net.syreRa.Repository
 {
     public class RedisCacheRepository(
-        global::xBei.Redis.Extension.RedisClient redisClient
+        global::syreRa.Redis.Extension.RedisClient redisClient
         , string keyPrefix = "cache:"
     ) : ICacheRepository
     {

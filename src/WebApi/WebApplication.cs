@@ -146,6 +146,7 @@ namespace net.syreRa.WebApi
                 });
             }
 
+            services.AddDistributedMemoryCache();
             services.AddSession(options =>
             {
                 options.IdleTimeout = TimeSpan.FromDays(7);

@@ -1,6 +1,7 @@
 using MySqlConnector;
 using net.syreRa.Helper;
 using net.syreRa.Models.Request;
+using net.syreRa.Models.FilterCondition;
 using static net.syreRa.Models.FilterCondition.Factory;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -95,7 +96,7 @@ public class TableQuery : IToSql
     {
       values = [];
     }
-    var ms = GetArray(values, this.parameters);
+    var ms = Factory.GetArray(values, this.parameters);
     var s = FixSqlField(field);
     this.where.Add($"({s} IN ({ms.Select(p => $"@{p.ParameterName}").JoinBy(",")}))");
     return this;
@@ -107,7 +108,7 @@ public class TableQuery : IToSql
     {
       values = [];
     }
-    var ms = GetArray(values, this.parameters);
+    var ms = Factory.GetArray(values, this.parameters);
     var s = FixSqlField(field);
     this.where.Add($"({s} NOT IN ({ms.Select(p => $"@{p.ParameterName}").JoinBy(",")}))");
     return this;
@@ -115,33 +116,33 @@ public class TableQuery : IToSql
 
   public IEnumerable<MySqlParameter> GetArray<T>(IEnumerable<T> values)
   {
-    return GetArray(values, this.parameters);
+    return Factory.GetArray(values, this.parameters);
   }
 
   public TableQuery WhereLike(string field, string value)
   {
-    var p = AddParameter(value, this.parameters);
+    var p = Factory.AddParameter(value, this.parameters);
     return this.Where($"({FixSqlField(field)} LIKE @{p.ParameterName})");
   }
 
   public TableQuery WhereBetween(string field, int begin, int end)
   {
-    var p1 = AddParameter(begin, this.parameters);
-    var p2 = AddParameter(end, this.parameters);
+    var p1 = Factory.AddParameter(begin, this.parameters);
+    var p2 = Factory.AddParameter(end, this.parameters);
     return this.Where($"({FixSqlField(field)} BETWEEN @{p1.ParameterName} AND @{p2.ParameterName})");
   }
 
   public TableQuery WhereBetween(string field, decimal begin, decimal end)
   {
-    var p1 = AddParameter(begin, this.parameters);
-    var p2 = AddParameter(end, this.parameters);
+    var p1 = Factory.AddParameter(begin, this.parameters);
+    var p2 = Factory.AddParameter(end, this.parameters);
     return this.Where($"({FixSqlField(field)} BETWEEN @{p1.ParameterName} AND @{p2.ParameterName})");
   }
 
   public TableQuery WhereBetween(string field, DateTime begin, DateTime end)
   {
-    var p1 = AddParameter(begin, this.parameters);
-    var p2 = AddParameter(end, this.parameters);
+    var p1 = Factory.AddParameter(begin, this.parameters);
+    var p2 = Factory.AddParameter(end, this.parameters);
     return this.Where($"({FixSqlField(field)} BETWEEN @{p1.ParameterName} AND @{p2.ParameterName})");
   }
 
@@ -410,7 +411,7 @@ public class TableQuery : IToSql
 
   public IEnumerable<MySqlParameter> AddWhereInParameters<T>(IEnumerable<T> list)
   {
-    return GetArray(list, this.parameters);
+    return Factory.GetArray(list, this.parameters);
   }
 
   internal static string GetIndent(int indent, char paddingChar = '\t')

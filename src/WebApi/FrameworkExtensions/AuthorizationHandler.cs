@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Mvc.Filters;
 using MySqlConnector;
 using net.syreRa.Helper;
 using net.syreRa.Models.json;
-using net.syreRa.Models.CommonConsts;
+using static net.syreRa.Models.CommonConsts;
 using net.syreRa.WebApi.Helper;
 using net.syreRa.WebApi.Repository;
 

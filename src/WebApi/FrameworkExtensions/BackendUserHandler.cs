@@ -3,7 +3,7 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using net.syreRa.Helper;
-using net.syreRa.Models.CommonConsts;
+using static net.syreRa.Models.CommonConsts;
 
 namespace net.syreRa.WebApi.FrameworkExtensions
 {

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Http;
 using net.syreRa.WebApi.Repository;
 using net.syreRa.WebApi.Helper;
 using net.syreRa.Models.json;
-using net.syreRa.Models.CommonConsts;
+using static net.syreRa.Models.CommonConsts;
 using net.syreRa.Helper;
 using Microsoft.Extensions.Logging;
 

@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using net.syreRa.WebApi.Helper;
-using net.syreRa.Models.CommonConsts;
+using static net.syreRa.Models.CommonConsts;
 using net.syreRa.Helper;
 using Microsoft.AspNetCore.Hosting;
 

@@ -1,11 +1,23 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using net.syreRa.Filters;
 
 namespace net.syreRa.WebApi.Helper;
 
 public static class ControllerHelper
 {
+    /// <summary>
+    /// 为所有控制器注册 <see cref="ValidationFilter"/>，由它而不是框架自动返回400来回应无效的模型
+    /// </summary>
+    public static IServiceCollection SetupMvc(this IServiceCollection services)
+    {
+        services.Configure<MvcOptions>(options => options.Filters.Add<ValidationFilter>());
+        services.Configure<ApiBehaviorOptions>(options => options.SuppressModelStateInvalidFilter = true);
+        return services;
+    }
+
     public static int GetCurrentUserId(this HttpContext httpContext)
     {
         if (httpContext?.User?.Identity != null &&

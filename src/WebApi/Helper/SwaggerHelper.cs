@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Asp.Versioning;
 using Asp.Versioning.ApiExplorer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc.ApiExplorer;
@@ -17,6 +18,23 @@ namespace net.syreRa.WebApi.Helper
         private static string Version { get; set; }
 
         private static bool IsSetupSwagger { get; set; }
+
+        /// <summary>
+        /// 配置接口版本，默认版本1.0，分组名称如 v1，并替换路由中的 {version:apiVersion}
+        /// </summary>
+        public static IServiceCollection SetupApiVersioning(this IServiceCollection services)
+        {
+            services.AddApiVersioning(options =>
+            {
+                options.DefaultApiVersion = new ApiVersion(1, 0);
+                options.AssumeDefaultVersionWhenUnspecified = true;
+            }).AddMvc().AddApiExplorer(options =>
+            {
+                options.GroupNameFormat = "'v'V";
+                options.SubstituteApiVersionInUrl = true;
+            });
+            return services;
+        }
 
         public static IServiceCollection SetupSwagger(this IServiceCollection services, string ApiTitle, string Version, string xmlDocument, bool force = false)
         {

@@ -26,7 +26,7 @@ namespace net.syreRa.WebApi.Repository
         /// 不可变客户端列表
         /// </summary>
         private readonly ConcurrentDictionary<string, ApiCaller> CallerList = new ConcurrentDictionary<string, ApiCaller>();
-        public ApiCallerFactory(IHttpClientFactory clientFactory, IServer server, IOptions<net.syreRa.WebApi.Configurations.ApiCallerSettings> apiCallerSettings, IOptions<Configurations.JwtSettings> settings, Microsoft.Extensions.Logging.ILogger<ApiCallerFactory> logger)
+        public ApiCallerFactory(IHttpClientFactory clientFactory, IServer server, IOptions<net.syreRa.WebApi.Configurations.ApiCallerSettings> apiCallerSettings, IOptions<net.syreRa.Configurations.JwtSettings> settings, Microsoft.Extensions.Logging.ILogger<ApiCallerFactory> logger)
         {
             this.clientFactory = clientFactory;
             this.server = server;
@@ -54,7 +54,7 @@ namespace net.syreRa.WebApi.Repository
             {
                 ss = new Uri(ss.ToString().Replace("[::]", "localhost"));
             }
-            var key = Helper.Md5Helper.MD5Encrypt(CurrentServiceName);
+            var key = net.syreRa.Helper.Md5Helper.MD5Encrypt(CurrentServiceName);
             CurrentUrl = ss;
             CallerList[key] = new ApiCaller(clientFactory.CreateClient(), new net.syreRa.WebApi.Configurations.ApiCallerSettings.MicroService
             {
@@ -90,15 +90,15 @@ namespace net.syreRa.WebApi.Repository
         {
             if (name == CurrentServiceName)
             {
-                if (!CallerList.ContainsKey(Helper.Md5Helper.MD5Encrypt(name)))
+                if (!CallerList.ContainsKey(net.syreRa.Helper.Md5Helper.MD5Encrypt(name)))
                 {
                     GetLocalService(this.server);
                 }
-                return CallerList[Helper.Md5Helper.MD5Encrypt(name)];
+                return CallerList[net.syreRa.Helper.Md5Helper.MD5Encrypt(name)];
             }
 
             var settings = apiCallerSettings.Services.FirstOrDefault(s => s.Name == name) ?? throw new Exception($"未找到指定的服务：{name}");
-            var clientKey = Helper.Md5Helper.MD5Encrypt(settings.Endpoint + "-" + settings.Version);
+            var clientKey = net.syreRa.Helper.Md5Helper.MD5Encrypt(settings.Endpoint + "-" + settings.Version);
 
             if (CallerList.TryGetValue(clientKey, out var caller))
             {
@@ -129,7 +129,7 @@ namespace net.syreRa.WebApi.Repository
                 return GetService(settings.Name);
             }
 
-            var clientKey = Helper.Md5Helper.MD5Encrypt(endpoint.ToString());
+            var clientKey = net.syreRa.Helper.Md5Helper.MD5Encrypt(endpoint.ToString());
             if (CallerList.TryGetValue(clientKey, out var caller))
             {
                 return caller;

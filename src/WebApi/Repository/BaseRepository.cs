@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
-using net.syreRa.ModelView;
 using System;
 using Microsoft.Extensions.Logging;
 

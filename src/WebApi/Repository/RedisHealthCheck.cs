@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using System.Collections.Concurrent;
-using xBei.Redis.Extension;
+using syreRa.Redis.Extension;
 
 namespace net.syreRa.WebApi.Repository
 {
