@@ -282,11 +282,11 @@ public class TableQuery : IToSql
     {
       if ( format )
       {
-        sb.Append(this.JoinTables.Select(jt => jt.ToSql(format, indent + 1)).JoinBy("\r\n"));
+        sb.AppendLine(this.JoinTables.Select(jt => jt.ToSql(format, indent + 1)).JoinBy("\r\n"));
       }
       else
       {
-        sb.Append(this.JoinTables.Select(jt => jt.ToSql(format, indent + 1)).JoinBy("\r\n"));
+        sb.AppendLine(this.JoinTables.Select(jt => jt.ToSql(format, indent + 1)).JoinBy("\r\n"));
       }
     }
     if ( this.where.Count != 0 )
@@ -357,17 +357,17 @@ public class TableQuery : IToSql
     {
       if ( format )
       {
-        sb.Append(this.JoinTables.Select(jt => jt.ToSql(format, indent + 1)).JoinBy("\r\n"));
+        sb.AppendLine(this.JoinTables.Select(jt => jt.ToSql(format, indent + 1)).JoinBy("\r\n"));
       }
       else
       {
-        sb.Append(this.JoinTables.Select(jt => jt.ToSql(format, indent + 1)).JoinBy(" "));
+        sb.AppendLine(this.JoinTables.Select(jt => jt.ToSql(format, indent + 1)).JoinBy(" "));
       }
     }
     if ( this.where.Count != 0 )
     {
       sb.AppendLine("\r\nWHERE ");
-      sb.Append(this.where.JoinBy("\r\n " + GetIndent(indent + 1) + "AND "));
+      sb.AppendLine(this.where.JoinBy("\r\n " + GetIndent(indent + 1) + "AND "));
     }
     if ( this.groupByList.Count != 0 )
     {
