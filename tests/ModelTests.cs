@@ -42,7 +42,7 @@ namespace Backend.Tests
             Assert.Equal(15, ((FileSize)10 + (FileSize)5).Bytes);
             Assert.True((FileSize)1 > none);
             Assert.True(none < (FileSize)1);
-            Assert.False(none < none);
+            Assert.False(none < (FileSize)null);
             Assert.True((FileSize)1 < (FileSize)2);
         }
 
