@@ -28,7 +28,7 @@ namespace net.syreRa.WebApi.Helper
             {
                 options.TokenValidationParameters = new TokenValidationParameters
                 {
-                    IssuerSigningKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(settings?.TokenSecret ?? string.Empty)),
+                    IssuerSigningKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(settings.TokenSecret)),
                     ValidateIssuer = false,
                     ValidateAudience = false,
                 };
