@@ -246,6 +246,9 @@ namespace Backend.Tests
             Assert.Equal((false, 404), (missing.Success, missing.Code));
             var invalid = await factory.GetCurrentService().PostResultAsync<Person>("Test/Echo", null, new Person(), null, "");
             Assert.Equal((false, 400), (invalid.Success, invalid.Code));
+            var unreachable = await factory.GetService(new Uri($"http://{IPAddress.Loopback}:1")).PostResultAsync<Person>("Test/Echo", null, null, null, "");
+            Assert.False(unreachable.Success);
+            Assert.False(string.IsNullOrEmpty(unreachable.Message));
             Assert.Throws<Exception>(() => factory.GetService("Nobody"));
         }
 
