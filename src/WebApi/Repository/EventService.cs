@@ -18,21 +18,18 @@ namespace net.syreRa.WebApi.Repository
         }
 
         /// <summary>发送事件，交给每个登记了 <typeparamref name="T"/> 的处理程序</summary>
-        /// <returns>所有处理程序都返回 true 时为 true</returns>
-        public async Task<bool> EmitAsync<T>(T data)
+        public async Task EmitAsync<T>(T data)
         {
-            if (!events.TryGetValue(typeof(T), out var list)) return false;
+            if (!events.TryGetValue(typeof(T), out var list)) return;
             Event<T>[] handlers;
             lock (list)
             {
                 handlers = list.Cast<Event<T>>().ToArray();
             }
-            var result = true;
             foreach (var e in handlers)
             {
-                result &= await e.Handler(data);
+                await e.Handler(data);
             }
-            return result;
         }
     }
 }
