@@ -51,8 +51,18 @@ namespace Backend.Tests
         [HttpGet]
         public IActionResult Boom() => throw new InvalidOperationException("boom for elmah");
 
+        /// <summary>进入 Echo 的次数</summary>
+        public static int EchoEntered;
+
         [HttpPost]
-        public ResponseData<Person> Echo(Person person) => ResponseData.Ok(person);
+        public ResponseData<Person> Echo(Person person)
+        {
+            Interlocked.Increment(ref EchoEntered);
+            return ResponseData.Ok(person);
+        }
+
+        [HttpGet]
+        public ResponseData<string> Origin() => ResponseData.Ok($"{HttpContext.Connection.RemoteIpAddress} {Request.Scheme}");
 
         [HttpGet, Authorize]
         public ResponseData<string> Secure() => ResponseData.Ok(User.Identity!.Name);
@@ -197,17 +207,36 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public async Task ForwardedHeadersAndCompressionReachARoutedAction()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/Test/Origin");
+            request.Headers.Add("X-Forwarded-For", "198.51.100.23");
+            request.Headers.Add("X-Forwarded-Proto", "https");
+            Assert.Equal("198.51.100.23 https", (await (await Client.SendAsync(request)).Content.ReadFromJsonAsync<ResponseData<string>>()).Data);
+
+            request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/Test/Origin");
+            request.Headers.AcceptEncoding.ParseAdd("gzip, br");
+            Assert.Equal(["br"], (await Client.SendAsync(request)).Content.Headers.ContentEncoding);
+        }
+
+        [Fact]
         public async Task InvalidModelAnswersValidationFilterResult()
         {
+            var entered = TestController.EchoEntered;
             var response = await Client.PostAsJsonAsync("/api/v1/Test/Echo", new { name = "", age = 500 });
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             var result = await response.Content.ReadFromJsonAsync<ResponseData<JsonElement[]>>();
             Assert.Equal((false, 400, "输入参数错误"), (result.Success, result.Code, result.Message));
             Assert.Equal(["Age", "Name"], result.Data.Select(e => e.GetProperty("field").GetString()).Order());
             Assert.All(result.Data, e => Assert.Equal(JsonValueKind.Array, e.GetProperty("message").ValueKind));
+            var wrongType = await Client.PostAsJsonAsync("/api/v1/Test/Echo", new { name = "Li", age = "many" });
+            Assert.Equal(HttpStatusCode.BadRequest, wrongType.StatusCode);
+            Assert.False((await wrongType.Content.ReadFromJsonAsync<ResponseData<JsonElement[]>>()).Success);
+            Assert.Equal(entered, TestController.EchoEntered);
 
             var ok = await Client.PostAsJsonAsync("/api/v1/Test/Echo", new { name = "Li", age = 30 });
             Assert.Equal("Li", (await ok.Content.ReadFromJsonAsync<ResponseData<Person>>()).Data.Name);
+            Assert.Equal(entered + 1, TestController.EchoEntered);
         }
 
         [Fact]

@@ -82,6 +82,12 @@ namespace net.syreRa.WebApi
                 Console.WriteLine("停止完成。");
                 Console.ResetColor();
             });
+            app.UseForwardedHeaders(new ForwardedHeadersOptions
+            {
+                ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedHost |
+                                   ForwardedHeaders.XForwardedProto
+            });
+            if (startOptions.EnableResponseCompression) app.UseResponseCompression();
             if (setupStaticFiles is not null) setupStaticFiles(app, Environment);
             app.UseSession();
             app.UseRouting().UseAuthentication().UseAuthorization().UseCustomSwaggerUI()
@@ -97,12 +103,6 @@ namespace net.syreRa.WebApi
                 app.MapHealthChecks("/healthz/ready", new HealthCheckOptions
                     { Predicate = healthCheck => healthCheck.Tags.Contains("ready") });
             }
-
-            app.UseForwardedHeaders(new ForwardedHeadersOptions
-            {
-                ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedHost |
-                                   ForwardedHeaders.XForwardedProto
-            });
             if (setupApp is not null) setupApp(app);
             Console.Write("[");
             Console.ForegroundColor = ConsoleColor.DarkGray;

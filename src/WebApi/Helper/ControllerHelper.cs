@@ -9,12 +9,11 @@ namespace net.syreRa.WebApi.Helper;
 public static class ControllerHelper
 {
     /// <summary>
-    /// 为所有控制器注册 <see cref="ValidationFilter"/>，由它而不是框架自动返回400来回应无效的模型
+    /// 为所有控制器注册 <see cref="ValidationFilter"/>：无效的模型不进入 action，由它改写框架返回的400内容
     /// </summary>
     public static IServiceCollection SetupMvc(this IServiceCollection services)
     {
         services.Configure<MvcOptions>(options => options.Filters.Add<ValidationFilter>());
-        services.Configure<ApiBehaviorOptions>(options => options.SuppressModelStateInvalidFilter = true);
         return services;
     }
 
