@@ -27,6 +27,8 @@ namespace Backend.Tests
             Assert.False(await cache.ExistsAsync("old"));
             Assert.Null(await cache.GetAsync<Person>("none"));
 
+            // 文件名在每个进程中都相同，新进程才能读回
+            Assert.True(File.Exists(Path.Combine(dir, $"{"a".MD5Encrypt()}.cache")));
             var reloaded = new MemoryFileCacheRepository(dir);
             Assert.True(await reloaded.ExistsAsync("a"));
             Assert.Equal("A", (await reloaded.GetAsync<Person>("a")).Name);

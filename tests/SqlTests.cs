@@ -87,7 +87,7 @@ namespace Backend.Tests
             var (joins, where, parameters) = Factory.BuilderSql(filter, []);
             Assert.Equal("(i.NAME = @p1) OR (i.NAME LIKE @p2) OR (i.NAME NOT LIKE @p3) OR c.C_NAME IN (@p4,@p5,@p6) OR ((i.NAME != @p7) AND c.C_NAME NOT IN (@p8))", where);
             Assert.Equal(["x", "%y%", "z%", "a", "b", "c", "n", "d"], parameters.Select(p => p.Value));
-            Assert.Equal(["JOIN category ON category.C_ID = i.CATEGORY_ID", "JOIN category ON category.C_ID = i.CATEGORY_ID"], joins);
+            Assert.Equal(["JOIN category ON category.C_ID = i.CATEGORY_ID"], joins);
             Assert.Empty(Factory.BuilderSql(new ConditionItem { Conditions = [Item("sql.cat", "=", 1)] }, ["category"]).Item1);
         }
 

@@ -191,7 +191,7 @@ public static class UriHelper
             }
             else
             {
-                dict[key] += value;
+                dict[key] = Microsoft.Extensions.Primitives.StringValues.Concat(dict[key], value);
             }
         }
         return new Microsoft.AspNetCore.Http.QueryCollection(dict);

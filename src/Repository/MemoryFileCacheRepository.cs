@@ -7,6 +7,7 @@
  */
 using System.Collections.Concurrent;
 using System.Text.Json;
+using net.syreRa.Helper;
 
 namespace net.syreRa.Repository;
 
@@ -238,8 +239,8 @@ public class MemoryFileCacheRepository : ICacheRepository
 
     private string GetFilePath(string key)
     {
-        // A key whose hash is 255 maps to FF.cache; a hash of -1 formats as FFFFFFFF.cache.
-        var hash = key.GetHashCode().ToString("X");
+        // The file is named by the MD5 of the key, the same in every process, so a restart reads it back.
+        var hash = key.MD5Encrypt();
         return Path.Combine(cacheDir, $"{hash}.cache");
     }
 }

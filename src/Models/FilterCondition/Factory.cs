@@ -36,7 +36,7 @@ namespace net.syreRa.Models.FilterCondition
                 return string.Empty;
             if (condition.MustJoin)
             {
-                if (!existsJoinTableList.Contains(condition.JoinTable))
+                if (!existsJoinTableList.Contains(condition.JoinTable) && !joinTables.Contains(condition.GetJoin()))
                     joinTables.Add(condition.GetJoin());
             }
             var parameterName = GetParameterName(parameters);
