@@ -1,6 +1,7 @@
 /*
  * 替身（stand-in）：IPTools.Core 包无法获取，这里只写出 IpAddressHelper 调用到的成员。
- * 数据文件是纯文本，每行一个地址段：起始IP|结束IP|国家|省份|城市|运营商，查询时找出包含该地址的那一段。
+ * 数据文件是纯文本，每行一个地址段：起始IP|结束IP|国家|省份|城市|运营商，查询时找出包含该地址的那一段；
+ * 只有 IPv4 地址段，原生 IPv6 地址查不到。
  */
 using System.Net;
 
@@ -43,7 +44,7 @@ namespace IPTools.Core
         public IpInfo? SearchWithI18N(string ip, string lang) => Search(ip);
 
         private static long ToNumber(string ip)
-            => IPAddress.TryParse(ip.Trim(), out var address)
+            => IPAddress.TryParse(ip.Trim(), out var address) && (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork || address.IsIPv4MappedToIPv6)
                 ? address.MapToIPv4().GetAddressBytes().Aggregate(0L, (n, b) => (n << 8) | b)
                 : -1;
     }

@@ -8,6 +8,8 @@ using System.Text.Json;
 using Asp.Versioning;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -92,6 +94,15 @@ namespace Backend.Tests
         [HttpPost, Authorize(Policy = Policy.System)]
         public ResponseData CheckUserPermission(PermissionRequest request)
             => request.UserID == 7 && request.Controller == "Test" ? ResponseData.Ok() : ResponseData.Error("没有权限");
+    }
+
+    /// <summary>还没有发布地址的服务器</summary>
+    public sealed class UnstartedServer : IServer
+    {
+        public IFeatureCollection Features { get; } = new FeatureCollection();
+        public Task StartAsync<TContext>(IHttpApplication<TContext> application, CancellationToken cancellationToken) where TContext : notnull => Task.CompletedTask;
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public void Dispose() { }
     }
 
     public class AutoSingleton : IAutoRegisterSingleton { }
@@ -220,6 +231,24 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public async Task CorsPreflightReachesAnAuthorizedAction()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Options, "/api/v1/Test/Secure");
+            request.Headers.Add("Origin", "http://other.example");
+            request.Headers.Add("Access-Control-Request-Method", "GET");
+            request.Headers.Add("Access-Control-Request-Headers", "authorization");
+            var response = await Client.SendAsync(request);
+            Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+            Assert.Equal(["*"], response.Headers.GetValues("Access-Control-Allow-Origin"));
+            // 认证失败的跨域请求也带上 CORS 头，浏览器才能读到 401
+            request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/Test/Secure");
+            request.Headers.Add("Origin", "http://other.example");
+            response = await Client.SendAsync(request);
+            Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+            Assert.Equal(["*"], response.Headers.GetValues("Access-Control-Allow-Origin"));
+        }
+
+        [Fact]
         public async Task InvalidModelAnswersValidationFilterResult()
         {
             var entered = TestController.EchoEntered;
@@ -279,6 +308,8 @@ namespace Backend.Tests
             Assert.False(unreachable.Success);
             Assert.False(string.IsNullOrEmpty(unreachable.Message));
             Assert.Throws<Exception>(() => factory.GetService("Nobody"));
+            var unstarted = ActivatorUtilities.CreateInstance<ApiCallerFactory>(host.App.Services, new UnstartedServer());
+            Assert.Throws<InvalidOperationException>(() => unstarted.GetCurrentService());
         }
 
         [Fact]
@@ -336,6 +367,7 @@ namespace Backend.Tests
             Assert.StartsWith("\"report.txt\"", data.FileName);
             Assert.Equal("file content", await new StreamReader(data.Data).ReadToEndAsync());
             await Eventually(() => Task.FromResult(!System.IO.File.Exists(file)));
+            await Assert.ThrowsAsync<HttpRequestException>(() => new Downloader(Client).DownloadStreamAsync(new Uri(Client.BaseAddress, "/api/v1/Test/Missing").ToString()));
         }
 
         [Fact]

@@ -68,6 +68,7 @@ namespace Backend.Tests
             Assert.Equal("12.5mm", new LengthUnit("12.5MM").ToString());
             Assert.Equal("3cm", new LengthUnit("3cm").ToString());
             Assert.True(new LengthUnit("3cm") > 2);
+            Assert.Equal(new LengthUnit("").GetHashCode(new LengthUnit("")), LengthUnit.Empty.GetHashCode(LengthUnit.Empty));
             Assert.True(new LengthUnit("-1.5mm") <= -1);
             Assert.True(new LengthUnit("1MM").Equals(new LengthUnit("1mm"), new LengthUnit("1MM")));
             Assert.Equal(new LengthUnit("2in"), (LengthUnit)new LengthUnit("2in").Clone(), new LengthUnit());
@@ -227,6 +228,7 @@ namespace Backend.Tests
             Assert.Equal(20, request.GetLimit());
             Assert.Equal(0, new SearchRequest { Page = 0, PageSize = 0 }.Skip());
             Assert.Equal(10, new SearchRequest { PageSize = null }.GetLimit());
+            Assert.Equal(1, new SearchRequest { PageSize = 0 }.GetLimit());
             request.FixParameter();
             Assert.Equal("k", request.Key);
 
@@ -237,6 +239,7 @@ namespace Backend.Tests
             Assert.Empty(SearchResponse<SearchRequest, int>.Empty(request).Items);
             Assert.Equal(1, new SearchResponse<SearchRequest>(request, 20, []).PageCount);
             Assert.Equal(2, new SearchResponse("k", 1, 5, 6, [], "id").PageCount);
+            Assert.Equal(3, new SearchResponse<SearchRequest>(new SearchRequest { PageSize = -5 }, 3, []).PageCount);
         }
 
         static HttpRequest Request(string body)
@@ -246,8 +249,11 @@ namespace Backend.Tests
             return context.Request;
         }
 
-        static TaskRequest Signed(string body, string secret)
-            => new() { TaskKey = "job", Time = 1700000000, Noise = "n1", Sign = $"job:1700000000:{secret}:{body}:{secret}:n1".MD5Encrypt() };
+        static TaskRequest Signed(string body, string secret, long? time = null)
+        {
+            var stamp = time ?? DatetimeHelper.GetUnixTimestampSeconds();
+            return new() { TaskKey = "job", Time = stamp, Noise = "n1", Sign = $"job:{stamp}:{secret}:{body}:{secret}:n1".MD5Encrypt() };
+        }
 
         [Fact]
         public async Task TaskRequestChecksTheSignature()
@@ -258,6 +264,11 @@ namespace Backend.Tests
             Assert.Equal(body, result.Data);
 
             (code, result) = await Signed(body, "s").IsValidAsync(Request(body), "other");
+            Assert.Equal(401, code);
+            Assert.False(result.Success);
+
+            // 签名正确但时间戳已过去一小时：重放的请求
+            (code, result) = await Signed(body, "s", DatetimeHelper.GetUnixTimestampSeconds() - 3600).IsValidAsync(Request(body), "s");
             Assert.Equal(401, code);
             Assert.False(result.Success);
 

@@ -57,6 +57,12 @@ namespace Backend.Tests
             Assert.Empty(Directory.GetFiles(dir));
             Assert.Empty(await cache.GetAllKeysAsync());
             Assert.Equal("m:", cache.KeyPrefix);
+
+            // 并发写入同一依赖，删除依赖时全部删除
+            var many = Enumerable.Range(0, 2000).Select(i => $"k{i}").ToArray();
+            await Task.WhenAll(many.Select(k => Task.Run(() => cache.SetAsync(k, new Person(), 60, group, fireAndForget: true))));
+            await cache.RemoveAsync(group);
+            Assert.Empty(await cache.GetAllKeysAsync());
         }
     }
 
@@ -70,6 +76,8 @@ namespace Backend.Tests
             Assert.Equal("中国-北京-北京-联通", IpAddressHelper.GetRegionByIpAddress("1.2.3.4"));
             Assert.Equal("中国-福建-福州-电信", System.Net.IPAddress.Parse("::ffff:1.0.2.1").GetRegionByIpAddress());
             Assert.Equal("美国-加利福尼亚-山景城-Google", IpAddressHelper.GetRegionByIpAddress("8.8.8.8"));
+            // 原生 IPv6 地址的末四字节不是 IPv4 地址
+            Assert.Equal("", IpAddressHelper.GetRegionByIpAddress("2001:db8::102:305"));
             Assert.Equal("", IpAddressHelper.GetRegionByIpAddress("9.9.9.9"));
             Assert.Equal("", IpAddressHelper.GetRegionByIpAddress("not an ip"));
             Assert.Equal("", ((System.Net.IPAddress)null).GetRegionByIpAddress());

@@ -95,6 +95,7 @@ namespace Backend.Tests
         public void ConditionItemsValidate()
         {
             Assert.True(new ConditionItem { Result = 1, Conditions = [Item("f", "=", 1)] }.IsValid());
+            Assert.True(new ConditionItem { Conditions = [Item("f", "=", 1)] }.IsValid());
             Assert.False(new ConditionItem { Result = 1, Conditions = [Item("f", "~", 1)] }.IsValid());
             Assert.False(new ConditionItem { Result = 1, Conditions = [Item(" ", "=", 1)] }.IsValid());
             Assert.False(new ConditionItem { Result = 1, Conditions = [] }.IsValid());

@@ -69,7 +69,7 @@ namespace net.syreRa.Helper
         // 获取下标对应数组中的值
         public static T GetElementAt<T>(this IEnumerable<T> list, int index)
         {
-            return list.ElementAt(index >= list.Count() ? list.Count() - 1 : Math.Max(0, index));
+            return list.ElementAtOrDefault(index >= list.Count() ? list.Count() - 1 : Math.Max(0, index));
         }
         public static bool IsValid<T>(this IEnumerable<T> arr, Func<T, bool> predicate)
            => arr != null && arr.Any() && arr.All(predicate);
@@ -318,7 +318,7 @@ namespace net.syreRa.Helper
             {
                 var xIndex = list.IndexOf(x);
                 var yIndex = list.IndexOf(y);
-                return yIndex.CompareTo(xIndex);
+                return xIndex.CompareTo(yIndex);
             }
         }
 

@@ -6,7 +6,7 @@ namespace net.syreRa.Helper
     public static class BooleanHelper{
 
         /// <summary>
-        /// 将任意对象转换为布尔值，null 返回 false，字符串按 bool.TryParse 解析，数值类型非零返回 true
+        /// 将任意对象转换为布尔值，null 返回 false，字符串按 bool.TryParse 解析，布尔值原样返回，数值类型非零返回 true
         /// </summary>
         public static bool GetBoolean(this object? obj)
         {
@@ -17,6 +17,12 @@ namespace net.syreRa.Helper
             {
                 return bool.TryParse(str, out var b) && b;
             }
+
+            if (obj is bool flag)
+                return flag;
+
+            if (obj is short or ushort or byte or sbyte)
+                return Convert.ToInt32(obj) != 0;
 
             if (obj is uint u32)
                 return u32 != 0;

@@ -78,48 +78,49 @@ namespace net.syreRa.Helper
         /// 例如：本月的统计范围是本月第一天到下月第一天。
         /// </summary>
         /// <param name="type">日期范围类型</param>
-        /// <param name="timezoneOffset">时区偏移（分钟）</param>
+        /// <param name="timezoneOffset">时区偏移（分钟），UTC时间+偏移量=客户端时间；起止时间按客户端当地的零点计算，以 UTC 返回</param>
         /// <returns>包含起始和结束日期的数组，全部时间返回 null</returns>
         /// <exception cref="ArgumentOutOfRangeException">不支持的范围类型</exception>
         public static DateTime[]? GetDateRange(this DateRangeTypes type, int timezoneOffset = 0)
         {
             var now = DateTime.UtcNow;
-            var date = now.Date.AddMinutes(timezoneOffset); // 按时区偏移调整
+            var date = now.AddMinutes(timezoneOffset).Date; // 客户端当地的今天 00:00:00
+            DateTime[] Utc(DateTime start, DateTime end) => [start.AddMinutes(-timezoneOffset), end.AddMinutes(-timezoneOffset)]; // 当地时间换回 UTC
             switch (type)
             {
                 case DateRangeTypes.Today: // 今天：当天 00:00:00 至次日 00:00:00
-                    return [date, date.AddDays(1)];
+                    return Utc(date, date.AddDays(1));
                 case DateRangeTypes.Yesterday: // 昨天：前一天 00:00:00 至今天 00:00:00
-                    return [date.AddDays(-1), date];
+                    return Utc(date.AddDays(-1), date);
                 case DateRangeTypes.InWeek: // 本周：本周日 00:00:00 至下周日 00:00:00
                     {
                         var weekStart = date.AddDays(-(int)date.DayOfWeek);
-                        return [weekStart, weekStart.AddDays(7)];
+                        return Utc(weekStart, weekStart.AddDays(7));
                     }
                 case DateRangeTypes.LastWeek: // 上周：上周日 00:00:00 至本周日 00:00:00
                     {
                         var weekStart = date.AddDays(-(int)date.DayOfWeek);
-                        return [weekStart.AddDays(-7), weekStart];
+                        return Utc(weekStart.AddDays(-7), weekStart);
                     }
                 case DateRangeTypes.InMonth: // 本月：本月第一天 00:00:00 至下月第一天 00:00:00
                     {
                         var monthStart = date.AddDays(1 - date.Day);
-                        return [monthStart, monthStart.AddMonths(1)];
+                        return Utc(monthStart, monthStart.AddMonths(1));
                     }
                 case DateRangeTypes.LastMonth: // 上月：上月第一天 00:00:00 至本月第一天 00:00:00
                     {
                         var monthStart = date.AddDays(1 - date.Day);
-                        return [monthStart.AddMonths(-1), monthStart];
+                        return Utc(monthStart.AddMonths(-1), monthStart);
                     }
                 case DateRangeTypes.InYear: // 本年：当年第一天 00:00:00 至次年第一天 00:00:00
                     {
                         var yearStart = date.AddDays(1 - date.DayOfYear);
-                        return [yearStart, yearStart.AddYears(1)];
+                        return Utc(yearStart, yearStart.AddYears(1));
                     }
                 case DateRangeTypes.LastYear: // 上年：上年第一天 00:00:00 至当年第一天 00:00:00
                     {
                         var yearStart = date.AddDays(1 - date.DayOfYear);
-                        return [yearStart.AddYears(-1), yearStart];
+                        return Utc(yearStart.AddYears(-1), yearStart);
                     }
                 case DateRangeTypes.All: // 全部：不设时间范围限制，返回 null
                     return null;

@@ -174,7 +174,7 @@ namespace net.syreRa.Helper
             var hourFormatMatch = regTimeZone2.Match(offsetStr!);
             int tzm = (hourFormatMatch.Groups[1].Value == "-" ? 1 : -1) * NumericHelper.GetInt(hourFormatMatch.Groups[2].Value, 0);
             int tzmAbs = Math.Abs(tzm);
-            return $"{(tzm < 1 ? "-" : "+")}{tzmAbs / 60:00}:{tzmAbs % 60:00}";
+            return $"{(tzm < 0 ? "-" : "+")}{tzmAbs / 60:00}:{tzmAbs % 60:00}";
         }
 
         #endregion

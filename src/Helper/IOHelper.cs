@@ -303,13 +303,14 @@ namespace net.syreRa.Helper
             var fileInfo = new FileInfo(path);
             var isDirectory = (fileInfo.Attributes & FileAttributes.Directory) == FileAttributes.Directory;
             if (!fileInfo.Exists && !isDirectory) return;// 文件不存在，直接返回
+            var retries = 100;// 最多重试约 1 秒，仍然失败则抛出异常
             if (isDirectory)
                 while (System.IO.Directory.Exists(path))
                     try
                     {
                         Directory.Delete(path, true);
                     }
-                    catch
+                    catch when (--retries > 0)
                     {
                         Thread.Sleep(10);
                     }
@@ -319,7 +320,7 @@ namespace net.syreRa.Helper
                 {
                     System.IO.File.Delete(path);
                 }
-                catch
+                catch when (--retries > 0)
                 {
                     Thread.Sleep(10);// 短暂等待，释放文件
                 }
@@ -334,13 +335,14 @@ namespace net.syreRa.Helper
             var fileInfo = new FileInfo(filePath);
             var isDirectory = (fileInfo.Attributes & FileAttributes.Directory) == FileAttributes.Directory;
             if (!fileInfo.Exists && !isDirectory) return;// 文件不存在，直接返回
+            var retries = 100;// 最多重试约 1 秒，仍然失败则抛出异常
             if (isDirectory)
                 while (System.IO.Directory.Exists(filePath))
                     try
                     {
                         Directory.Delete(filePath, true);
                     }
-                    catch
+                    catch when (--retries > 0)
                     {
                         await Task.Delay(10);
                     }
@@ -350,7 +352,7 @@ namespace net.syreRa.Helper
                 {
                     System.IO.File.Delete(filePath);
                 }
-                catch
+                catch when (--retries > 0)
                 {
                     await Task.Delay(10);// 短暂等待，释放文件
                 }

@@ -15,7 +15,7 @@ namespace net.syreRa.Helper
         {
             if (iPAddress == null)
                 return string.Empty;
-            if (iPAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+            if (iPAddress.IsIPv4MappedToIPv6)
             {
                 return GetRegionByIpAddressString(iPAddress.MapToIPv4().ToString());
             }

@@ -12,7 +12,7 @@ public static class NumericHelper
 	/// <returns></returns>
 	public static string ToString(this float num, int radix)
 	{
-		var s = $"{num}".Split(".", StringSplitOptions.RemoveEmptyEntries);
+		var s = num.ToString("0.#########", System.Globalization.CultureInfo.InvariantCulture).Split(".", StringSplitOptions.RemoveEmptyEntries);
 		if (s.Length <= 1)
 		{
 			return s[0];
@@ -308,14 +308,14 @@ public static class NumericHelper
 	/// </summary>
 	/// <param name="num"></param>
 	/// <returns></returns>
-	public static bool IsInteger(this double num) => num == (int)num;
+	public static bool IsInteger(this double num) => num == Math.Truncate(num);
 
 	/// <summary>
 	/// 是否有小数
 	/// </summary>
 	/// <param name="num"></param>
 	/// <returns></returns>
-	public static bool IsNotInteger(this double num) => num != (int)num;
+	public static bool IsNotInteger(this double num) => num != Math.Truncate(num);
 
 
 	/// <summary>
@@ -329,9 +329,9 @@ public static class NumericHelper
 
 	public static decimal? Round(this decimal? num, int radix = 2) => num != null ? Math.Round((decimal)num, radix, MidpointRounding.AwayFromZero) : num;
 	/// <inheritdoc cref="Round(decimal, int)"/>
-	public static double Round(this double num, int radix = 2) => (double)((decimal)num).Round(radix);
+	public static double Round(this double num, int radix = 2) => Math.Abs(num) < (double)decimal.MaxValue ? (double)((decimal)num).Round(radix) : num;
 	/// <inheritdoc cref="Round(decimal, int)"/>
-	public static float Round(this float num, int radix = 2) => (float)((decimal)num).Round(radix);
+	public static float Round(this float num, int radix = 2) => Math.Abs(num) < (float)decimal.MaxValue ? (float)((decimal)num).Round(radix) : num;
 
 
 	/// <summary>

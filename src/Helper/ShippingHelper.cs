@@ -50,7 +50,7 @@ public static class ShippingHelper
     public static bool IsValidUsPhone(string? phone, out string msg)
     {
         msg = "号码错误，10位数字（可以分段）";
-        return RegexHelper.IsMatch(phone, @"^\d+$")
+        return RegexHelper.IsMatch(phone, @"^\d{3} ?\d{3} ?\d{4}$")
             || RegexHelper.IsMatch(phone, @"^\d{10,11}( ext\. \d+){0,1}$")
             || RegexHelper.IsMatch(phone, @"^\+{0,1}1[ -]\d{10}( ext\. \d+){0,1}$")
             || RegexHelper.IsMatch(phone, @"^(\+1 ){0,1}\d{3}-\d{3}-\d{4}( ext\. \d+){0,1}$", true);

@@ -83,7 +83,7 @@ public static class StringHelper
     /// <returns>true=有效，false=无效</returns>
     public static bool VerifyEmail(this string email)
     {
-        string regexStr = @"^[a-zA-Z0-9_-]+@[a-zA-Z0-9_-]+(\.[a-zA-Z0-9_-]+)+$";
+        string regexStr = @"^[a-zA-Z0-9_.+-]+@[a-zA-Z0-9_-]+(\.[a-zA-Z0-9_-]+)+$";
         return System.Text.RegularExpressions.Regex.IsMatch(
             email,
             regexStr

@@ -176,14 +176,14 @@ public static class UriHelper
         var qs = Microsoft.AspNetCore.Http.QueryString.FromUriComponent(uri);
         var query = qs.HasValue
             ? (qs.Value!.StartsWith('?') ? qs.Value[1..] : qs.Value).Split("&")
-                .Select(s => s.Split("="))
+                .Select(s => s.Split('=', 2))
                 .Select(a => a.Length <= 1 ? a : new string[] { a[0], System.Net.WebUtility.UrlDecode(a[1]) })
                 .ToArray()
             : Array.Empty<string[]>();
         var dict = new Dictionary<string, Microsoft.Extensions.Primitives.StringValues>();
         foreach (var kv in query)
         {
-            string key = kv[0];
+            string key = System.Net.WebUtility.UrlDecode(kv[0]);
             string value = kv.Length > 1 ? kv[1] : string.Empty;
             if (!dict.ContainsKey(key))
             {
@@ -238,14 +238,14 @@ public static class UriHelper
     }
 
     /// <summary>
-    /// 将 Url 中的路径部分逐段编码，其中的“+”编码为“%2b”
+    /// 将 Url 中的路径部分逐段编码，其中的“+”编码为“%2b”；相对地址原样返回
     /// </summary>
     /// <param name="url"></param>
     /// <returns></returns>
     public static string EncodePath(this string url)
     {
         bool success = Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out var oldUri);
-        if (!success)
+        if (!success || !oldUri!.IsAbsoluteUri)
             return url;
         string path = ArrayHelper.JoinBy(oldUri!.LocalPath
             .Split('/')

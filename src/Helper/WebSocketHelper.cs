@@ -4,7 +4,7 @@ namespace net.syreRa.Helper;
 
 public static class WebSocketHelper
 {
-    private static readonly Regex regLocation = new(@"^ws{1,2}:\/\/[\.a-z0-9:]+?:\d{2,5}(\/.+)?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex regLocation = new(@"^ws{1,2}:\/\/[\.a-z0-9:-]+?(:\d{2,5})?(\/.+)?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
     /// 当前地址是否是 WebSocket 地址

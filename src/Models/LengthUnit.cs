@@ -141,7 +141,7 @@ namespace net.syreRa.Models
                 //小数
                 if (strNumber.Contains("."))
                 {
-                    if (intValue == 100 || (number > 0 && number < 1))
+                    if (number == 100 || (number > 0 && number < 1))
                         Unit = UnitType.PERCENT;
                     else
                         Unit = UnitType.MILLIMETER;
@@ -286,7 +286,7 @@ namespace net.syreRa.Models
 
         public int GetHashCode(LengthUnit obj)
         {
-            return obj.strValue.ToLower().GetHashCode();
+            return (obj.strValue ?? string.Empty).ToLower().GetHashCode();
         }
 
         public static bool operator >(LengthUnit left, int right)
@@ -331,7 +331,15 @@ namespace net.syreRa.Models
                     value = string.Empty;
                 }
 
-                bindingContext.Result = ModelBindingResult.Success(new LengthUnit(value));
+                try
+                {
+                    bindingContext.Result = ModelBindingResult.Success(new LengthUnit(value));
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    // 不符合长度格式：记为模型错误，由模型验证返回 400
+                    bindingContext.ModelState.TryAddModelError(modelName, $"长度格式错误：{value}");
+                }
                 return Task.CompletedTask;
             }
         }

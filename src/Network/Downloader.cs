@@ -1,7 +1,8 @@
 /*
  * Sends an HTTP GET and returns the response body as a stream, together with the Content-Type and
  * a file name taken from Content-Disposition. Only the headers are awaited before the stream is
- * handed back, so the body is read as the caller consumes it.
+ * handed back, so the body is read as the caller consumes it. A status other than 2xx throws
+ * HttpRequestException.
  */
 using System.Text.RegularExpressions;
 
@@ -21,6 +22,7 @@ public class Downloader(HttpClient client)
         string? tmpFileName = null;
         string? ContentType = null;
         var realDownload = await _client.GetAsync(urlToDownload, HttpCompletionOption.ResponseHeadersRead);
+        realDownload.EnsureSuccessStatusCode();
         var httpHeaders = realDownload.Content.Headers;
 
         if (httpHeaders.TryGetValues("Content-Type", out var c_type))

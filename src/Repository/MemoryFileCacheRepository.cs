@@ -32,7 +32,7 @@ public class MemoryFileCacheRepository : ICacheRepository
     /// Maps "dependent:" plus the dependent key to the cache keys registered under it; it lives
     /// only in memory and is never rebuilt from files.
     /// </summary>
-    private readonly ConcurrentDictionary<string, List<string>> dependents = new();
+    private readonly ConcurrentDictionary<string, ConcurrentBag<string>> dependents = new();
     /// <summary>
     /// Used as a set, since the bool values are never read; entries reloaded from files by GetAsync
     /// are not added back here.
@@ -87,7 +87,7 @@ public class MemoryFileCacheRepository : ICacheRepository
         if (dependent != null)
         {
             var depKey = $"dependent:{dependent.GetKey()}";
-            dependents.GetOrAdd(depKey, _ => new List<string>()).Add(key);
+            dependents.GetOrAdd(depKey, _ => new ConcurrentBag<string>()).Add(key);
         }
     }
 

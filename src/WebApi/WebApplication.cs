@@ -22,6 +22,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
+using Microsoft.Extensions.Hosting;
 
 namespace net.syreRa.WebApi
 {
@@ -90,11 +91,11 @@ namespace net.syreRa.WebApi
             if (startOptions.EnableResponseCompression) app.UseResponseCompression();
             if (setupStaticFiles is not null) setupStaticFiles(app, Environment);
             app.UseSession();
-            app.UseRouting().UseAuthentication().UseAuthorization().UseCustomSwaggerUI()
-                .UseCustomElmah().UseCors(builder =>
+            app.UseRouting().UseCors(builder =>
                 {
                     builder.WithOrigins("*").AllowAnyHeader().AllowAnyMethod();
-                }).SetupRobots();
+                }).UseAuthentication().UseAuthorization().UseCustomSwaggerUI()
+                .UseCustomElmah().SetupRobots();
             app.MapControllers();
             if (HasHealthCheck)
             {
@@ -215,7 +216,7 @@ namespace net.syreRa.WebApi
                         {
                             mySqlOptionsAction.EnableStringComparisonTranslations(true);
                             mySqlOptionsAction.EnableIndexOptimizedBooleanColumns(true);
-                        }).EnableSensitiveDataLogging(true).EnableDetailedErrors(true));
+                        }).EnableSensitiveDataLogging(Environment?.IsProduction() == false).EnableDetailedErrors(true));
         }
 
         public static IServiceCollection SetupRedis<TSettings>(this IServiceCollection services,

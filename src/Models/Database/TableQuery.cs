@@ -76,7 +76,7 @@ public class TableQuery : IToSql
 
   public TableQuery Where(string conditions)
   {
-    if ( this.where.Contains(conditions) )
+    if ( this.where.Contains("(" + conditions + ")") )
     {
       return this;
     }

@@ -76,7 +76,7 @@ namespace net.syreRa.Models.FilterCondition
             }
             if (level > 0 && (Operator == null || !OperatorList.ContainsKey(Operator))) return false;
             if (level > 0 && string.IsNullOrWhiteSpace(Field)) return false;
-            if (Result == null) return false;
+            if (level > 0 && Result == null) return false;
             return true;
         }
     }

@@ -50,7 +50,7 @@ namespace net.syreRa.Models.Request
         /// <returns></returns>
         public int GetLimit()
         {
-            return PageSize.GetValueOrDefault(10);
+            return Math.Max(1, PageSize.GetValueOrDefault(10));
         }
         /// <summary>
         /// 修正参数

@@ -22,7 +22,7 @@ namespace net.syreRa.Models.Request
         /// </summary>
         public string Sign { get; set; }
         /// <summary>
-        /// 时间戳
+        /// 时间戳（秒），与服务器当前时间相差超过 5 分钟的请求视为过期
         /// </summary>
         public long Time { get; set; }
 
@@ -79,6 +79,7 @@ namespace net.syreRa.Models.Request
             if (string.IsNullOrWhiteSpace(strBody)) return (400, ResponseData.Error("参数错误"));
             bool isPassCheck = CheckSign(this, strBody, secret);
             if (!isPassCheck) return (401, ResponseData.Error("认证失败"));
+            if (Math.Abs(DatetimeHelper.GetUnixTimestampSeconds() - Time) > 300) return (401, ResponseData.Error("请求已过期"));
             return (200, ResponseData.Ok(strBody));
 
         }

@@ -13,7 +13,7 @@ public static class NetHelper
             ipAdr.Select(x => IPAddress.TryParse(x, out var ip) ? ip : null)
             .FirstOrDefault() : null) ??
             (httpRequest.Headers.TryGetValue("X-Forwarded-For", out var xfor) ?
-            xfor.Select(x => IPAddress.TryParse(x, out var ip) ? ip : null)
+            xfor.SelectMany(x => x!.Split(',')).Select(x => IPAddress.TryParse(x.Trim(), out var ip) ? ip : null)
             .FirstOrDefault() : null) ??
             httpRequest.HttpContext.Connection.RemoteIpAddress;
     }
@@ -26,7 +26,7 @@ public static class NetHelper
             return address;
         }
         else if (IPAddress.TryParse((httpRequest.Headers.TryGetValue("X-Forwarded-For", out var xfor) ?
-            xfor.FirstOrDefault(x => IPAddress.TryParse(x, out var _))?.Trim() :
+            xfor.SelectMany(x => x!.Split(',')).FirstOrDefault(x => IPAddress.TryParse(x.Trim(), out var _))?.Trim() :
             ""), out address))
         {
             return address;
@@ -50,7 +50,7 @@ public static class NetHelper
     public static bool IsIpAddressV4(string str, out string ipAddress)
     {
         ipAddress = str;
-        if (IPAddress.TryParse(str.Trim(), out var address))
+        if (IPAddress.TryParse(str.Trim(), out var address) && (address.AddressFamily == AddressFamily.InterNetwork || address.IsIPv4MappedToIPv6))
         {
             ipAddress = address.IsIPv4MappedToIPv6 ? address.MapToIPv4().ToString() : address.ToString();
             return true;
@@ -74,8 +74,8 @@ public static class NetHelper
 
     public static long Ip2Long(string ipAddress)
     {
-        return IsIpAddressV4(ipAddress) ?
-            ipAddress.Split('.').Select((s, i) => long.Parse(s) << ((3 - i) << 3)).Sum() :
+        return IsIpAddressV4(ipAddress, out var ipV4) ?
+            ipV4.Split('.').Select((s, i) => long.Parse(s) << ((3 - i) << 3)).Sum() :
             0L;
     }
 

@@ -99,7 +99,7 @@ public static bool IsEquals(this HostString host, string? uri)
 
 public static bool IsEquals(this HostString host, Uri uri)
 {
-    return host.Host.Equals(uri.Host, StringComparison.OrdinalIgnoreCase);
+    return uri.IsAbsoluteUri && host.Host.Equals(uri.Host, StringComparison.OrdinalIgnoreCase);
 }
 
 // Query helpers
@@ -136,7 +136,7 @@ public static bool IsEquals(this HostString host, Uri uri)
 
     public static int GetIntFromQuery(this IQueryCollection query, string name, int? dv = null)
     {
-        if (!int.TryParse(GetQueryValue(query, name, "0"), out var value))
+        if (!int.TryParse(GetQueryValue(query, name), out var value))
         {
             return dv ?? 0;
         }
@@ -145,7 +145,7 @@ public static bool IsEquals(this HostString host, Uri uri)
 
     public static long GetLongFromQuery(this IQueryCollection query, string name, long? dv = null)
     {
-        if (!long.TryParse(GetQueryValue(query, name, "0"), out var value))
+        if (!long.TryParse(GetQueryValue(query, name), out var value))
         {
             return dv ?? 0L;
         }
@@ -154,7 +154,7 @@ public static bool IsEquals(this HostString host, Uri uri)
 
     public static float GetFloatFromQuery(this IQueryCollection query, string name, float? dv = null)
     {
-        if (!float.TryParse(GetQueryValue(query, name, "0"), out var value))
+        if (!float.TryParse(GetQueryValue(query, name), out var value))
         {
             return dv ?? 0F;
         }
@@ -166,7 +166,7 @@ public static bool IsEquals(this HostString host, Uri uri)
         var res = GetQueryValue(query, name, null);
         if (string.IsNullOrWhiteSpace(res))
         {
-            return false;
+            return dv ?? false;
         }
 
         if (bool.TryParse(res, out var value))

@@ -124,12 +124,12 @@ namespace net.syreRa.WebApi.Helper
 
         internal static IApiVersionDescriptionProvider GetApiVersionDescriptionProvider(this IApplicationBuilder app)
         {
-            return app.ApplicationServices.GetRequiredService<IApiVersionDescriptionProvider>();
+            return app.ApplicationServices.GetService<IApiVersionDescriptionProvider>();
         }
 
         internal static IApiVersionDescriptionProvider GetApiVersionDescriptionProvider(this IServiceCollection services)
         {
-            var provider = services.BuildServiceProvider().GetRequiredService<IApiVersionDescriptionProvider>();
+            var provider = services.BuildServiceProvider().GetService<IApiVersionDescriptionProvider>();
             return provider;
         }
     }

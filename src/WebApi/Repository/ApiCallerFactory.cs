@@ -94,7 +94,8 @@ namespace net.syreRa.WebApi.Repository
                 {
                     GetLocalService(this.server);
                 }
-                return CallerList[net.syreRa.Helper.Md5Helper.MD5Encrypt(name)];
+                return CallerList.TryGetValue(net.syreRa.Helper.Md5Helper.MD5Encrypt(name), out var current) ? current
+                    : throw new InvalidOperationException("当前服务尚未发布 http 地址，请稍后重试");
             }
 
             var settings = apiCallerSettings.Services.FirstOrDefault(s => s.Name == name) ?? throw new Exception($"未找到指定的服务：{name}");

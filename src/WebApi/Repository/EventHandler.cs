@@ -140,6 +140,12 @@ namespace net.syreRa.WebApi.Repository
             // 收尾：等待所有任务完成
             await Task.WhenAll(tasks.Where(t => !t.IsCompleted));
             isRunning = false;
+            // 退出循环后才入队的数据：重新启动处理
+            if (!queue.IsEmpty && isRunning is false)
+            {
+                isRunning = true;
+                StartAsync(CancellationToken.None);
+            }
         }
 
         private async Task ProcessQueueItemAsync(EventData<T> data, CancellationToken cancellationToken)

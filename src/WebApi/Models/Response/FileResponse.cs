@@ -29,7 +29,7 @@ namespace net.syreRa.WebApi.Models.Response
         {
             return new FileContentResult(buffer, contentType)
             {
-                FileDownloadName = HttpUtility.UrlEncode(fileName),
+                FileDownloadName = fileName,
                 EnableRangeProcessing = true
             };
         }
@@ -37,7 +37,7 @@ namespace net.syreRa.WebApi.Models.Response
         {
             return new FileStreamResult(stream, contentType)
             {
-                FileDownloadName = HttpUtility.UrlEncode(fileName),
+                FileDownloadName = fileName,
                 EnableRangeProcessing = true
             };
         }
@@ -45,7 +45,7 @@ namespace net.syreRa.WebApi.Models.Response
         {
             context.HttpContext.Response.StatusCode = 200;
             context.HttpContext.Response.ContentType = ContentType;
-            context.HttpContext.Response.Headers.Append("Content-Disposition", "attachment; filename=\"" + HttpUtility.UrlEncode(FileName) + "\"; filename*=UTF-8''" + HttpUtility.UrlEncode(FileName, Encoding.UTF8));
+            context.HttpContext.Response.Headers.Append("Content-Disposition", "attachment; filename=\"" + Uri.EscapeDataString(FileName) + "\"; filename*=UTF-8''" + Uri.EscapeDataString(FileName));
             using (var input = System.IO.File.OpenRead(file))
             {
                 await input.CopyToAsync(context.HttpContext.Response.Body);
