@@ -52,7 +52,7 @@ namespace net.syreRa.WebApi.Models.Response
             }
             TaskRun(async (tmpFile) =>
             {
-                while (IOHelper.DeleteFile(tmpFile) is false)
+                for (var retries = 100; IOHelper.DeleteFile(tmpFile) is false && retries > 0; retries--)// 最多重试约 10 秒
                 {
                     await Task.Delay(100);
                 }
