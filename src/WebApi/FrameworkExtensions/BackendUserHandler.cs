@@ -14,10 +14,10 @@ namespace net.syreRa.WebApi.FrameworkExtensions
             if (context == null)
                 return Task.CompletedTask;
 
-            if (context.User.HasClaim(m => m.Type == "userType"))
+            if (context.User.HasClaim(m => m.Type == AuthorizationHandler.ClaimUserType))
             {
 
-                var userType = int.TryParse(context.User.FindFirstValue("userType"), out int i) ? i : 0;
+                var userType = int.TryParse(context.User.FindFirstValue(AuthorizationHandler.ClaimUserType), out int i) ? i : 0;
                 var userTypeEnum = userType.GetEnum(UserType.GUEST);
                 if (userTypeEnum.HasFlag(UserType.BACKEND))
                 {

@@ -14,10 +14,10 @@ namespace net.syreRa.WebApi.FrameworkExtensions
 {
     public static class ElmahExtensions
     {
-        static bool SetupElmah = false;
+        static bool IsSetupElmah = false;
         public static IApplicationBuilder UseCustomElmah(this IApplicationBuilder app)
         {
-            if (SetupElmah)
+            if (IsSetupElmah)
             {
                 app.UseElmah();
             }
@@ -32,7 +32,7 @@ namespace net.syreRa.WebApi.FrameworkExtensions
                     return true;
                 }
                 var isAuthenticated = context.User.Identity?.IsAuthenticated??false;
-                return isAuthenticated && AuthorizationHelper.GetIntValue(context.User, "userType", 0)
+                return isAuthenticated && AuthorizationHelper.GetIntValue(context.User, AuthorizationHandler.ClaimUserType, 0)
                     .GetEnum(UserType.GUEST).HasFlag(UserType.BACKEND);
             },setupOptions);
         }
@@ -48,7 +48,7 @@ namespace net.syreRa.WebApi.FrameworkExtensions
                 options.Path = "el/mah";
                 setupOptions?.Invoke(options);
             });
-            SetupElmah = true;
+            IsSetupElmah = true;
             return services;
         }
 

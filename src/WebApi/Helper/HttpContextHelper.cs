@@ -15,7 +15,7 @@ public static class HttpContextHelper
     
     public static bool IsSystemUser(this ClaimsPrincipal contextUser)
     {
-        return contextUser.Identity?.Name == "ThisIsSystemUser";
+        return contextUser.Identity?.Name == net.syreRa.Models.CommonConsts.SystemUserId;
     }
     
     public static bool IsSystemUser(this AuthorizationHandlerContext authorizationContext)

@@ -38,8 +38,8 @@ namespace net.syreRa.WebApi.Repository
         private Uri CurrentUrl;
         void GetLocalService(IServer server)
         {
-            var ss = server.Features.Get<IServerAddressesFeature>()?.Addresses.Select(address => new Uri(address)).FirstOrDefault(uri => uri.Scheme == "http");
-            if (ss == null)
+            var localUri = server.Features.Get<IServerAddressesFeature>()?.Addresses.Select(address => new Uri(address)).FirstOrDefault(uri => uri.Scheme == "http");
+            if (localUri == null)
             {
                 _ = Task.Run(async () =>
                 {
@@ -50,15 +50,15 @@ namespace net.syreRa.WebApi.Repository
                 });
                 return;
             }
-            if (ss.Host == "[::]")
+            if (localUri.Host == "[::]")
             {
-                ss = new Uri(ss.ToString().Replace("[::]", "localhost"));
+                localUri = new Uri(localUri.ToString().Replace("[::]", "localhost"));
             }
             var key = net.syreRa.Helper.Md5Helper.MD5Encrypt(CurrentServiceName);
-            CurrentUrl = ss;
+            CurrentUrl = localUri;
             CallerList[key] = new ApiCaller(clientFactory.CreateClient(), new net.syreRa.WebApi.Configurations.ApiCallerSettings.MicroService
             {
-                Endpoint = ss,
+                Endpoint = localUri,
                 Version = "v1",
                 Name = CurrentServiceName,
                 TokenSecret = jwtSettings.TokenSecret
@@ -168,7 +168,7 @@ namespace net.syreRa.WebApi.Repository
             {
                 Subject = new ClaimsIdentity(new[]
                 {
-                    new Claim(ClaimTypes.Name, "ThisIsSystemUser"),
+                    new Claim(ClaimTypes.Name, net.syreRa.Models.CommonConsts.SystemUserId),
                     new Claim("userId", "0"),
                     new Claim(ClaimTypes.Role, "System")
                 }),
