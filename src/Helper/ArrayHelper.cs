@@ -253,7 +253,7 @@ namespace net.syreRa.Helper
 
                 if (itemIndex == 0)
                 {
-                    return new[] { newValue }.Concat(list.Skip(1)); ;
+                    return new[] { newValue }.Concat(list.Skip(1));
                 }
                 if (itemIndex + 1 == count)
                 {
@@ -293,15 +293,15 @@ namespace net.syreRa.Helper
 
         public class StringComparer : IComparer<string>
         {
-            private bool sw = false;
+            private bool ignoreCase = false;
             public StringComparer(bool ignoreCase)
             {
-                sw = ignoreCase;
+                this.ignoreCase = ignoreCase;
             }
 
             public int Compare(string x, string y)
             {
-                return String.Compare(x, y, sw);
+                return String.Compare(x, y, ignoreCase);
             }
         }
 

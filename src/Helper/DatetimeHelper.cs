@@ -83,7 +83,7 @@ namespace net.syreRa.Helper
         #region 校验时区
 
         static readonly Regex regTimeZone = new(@"^([+-])(\d{2}):(\d{2})$", RegexOptions.Compiled);
-        static readonly Regex regTimeZone2 = new(@"^([+-])(\d+)$", RegexOptions.Compiled);
+        static readonly Regex regTimeZoneMinutes = new(@"^([+-])(\d+)$", RegexOptions.Compiled);
 
         /// <summary>
         /// 校验客户端时区标识是否有效
@@ -91,7 +91,7 @@ namespace net.syreRa.Helper
         /// </summary>
         public static bool IsValidTimeZone(string? v)
             => (!string.IsNullOrWhiteSpace(v)
-                && (regTimeZone.IsMatch(v) || regTimeZone2.IsMatch(v)));
+                && (regTimeZone.IsMatch(v) || regTimeZoneMinutes.IsMatch(v)));
 
         /// <summary>
         /// 将客户端的时区标记转换为 Offset（有效值范围：-24:00 至 +24:00。）
@@ -108,7 +108,7 @@ namespace net.syreRa.Helper
                 return (sign * (NumericHelper.GetInt(hourFormatMatch.Groups[2].Value, 0) * 60 + NumericHelper.GetInt(hourFormatMatch.Groups[3].Value, 0)));
             }
 
-            hourFormatMatch = regTimeZone2.Match(offsetStr!);
+            hourFormatMatch = regTimeZoneMinutes.Match(offsetStr!);
             return (hourFormatMatch.Groups[1].Value == "-" ? 1 : -1) * NumericHelper.GetInt(hourFormatMatch.Groups[2].Value, 0);
         }
 
@@ -131,7 +131,7 @@ namespace net.syreRa.Helper
                 return minutes.HasValue;
             }
 
-            hourFormatMatch = regTimeZone2.Match(offsetStr!);
+            hourFormatMatch = regTimeZoneMinutes.Match(offsetStr!);
             minutes = (hourFormatMatch.Groups[1].Value == "-" ? 1 : -1) * NumericHelper.GetInt(hourFormatMatch.Groups[2].Value, 0);
             return minutes.HasValue;
             // 分钟格式
@@ -157,7 +157,7 @@ namespace net.syreRa.Helper
                 return true;
             }
 
-            hourFormatMatch = regTimeZone2.Match(offsetStr!);
+            hourFormatMatch = regTimeZoneMinutes.Match(offsetStr!);
             offset = TimeSpan.FromMinutes((hourFormatMatch.Groups[1].Value == "-" ? 1 : -1) * NumericHelper.GetInt(hourFormatMatch.Groups[2].Value, 0));
             return true;
             // 分钟格式
@@ -171,7 +171,7 @@ namespace net.syreRa.Helper
         {
             if (regTimeZone.IsMatch(offsetStr)) return offsetStr;
 
-            var hourFormatMatch = regTimeZone2.Match(offsetStr!);
+            var hourFormatMatch = regTimeZoneMinutes.Match(offsetStr!);
             int tzm = (hourFormatMatch.Groups[1].Value == "-" ? 1 : -1) * NumericHelper.GetInt(hourFormatMatch.Groups[2].Value, 0);
             int tzmAbs = Math.Abs(tzm);
             return $"{(tzm < 0 ? "-" : "+")}{tzmAbs / 60:00}:{tzmAbs % 60:00}";

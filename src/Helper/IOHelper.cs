@@ -32,30 +32,30 @@ namespace net.syreRa.Helper
         public static string ReadStringAutoDecoding(this Stream stream)
         {
             string txt;
-            byte[] bs_3 = new byte[3];// 前3个字节
-            int byteRead = stream.Read(bs_3, 0, 3);
+            byte[] head = new byte[3];// 前3个字节
+            int byteRead = stream.Read(head, 0, 3);
             // 核实编码，这里只读取前3个字节，如果是乱码前3个字节是0xEFBFBD将尝试去除后再取第一次编码的结果
-            if (byteRead == 3 && bs_3[0] == 0xEF && bs_3[1] == 0xBF && bs_3[2] == 0xBD)
+            if (byteRead == 3 && head[0] == 0xEF && head[1] == 0xBF && head[2] == 0xBD)
                 return ReadStringAutoDecoding(stream);
-            else if (byteRead == 3 && bs_3[0] == 0xEF && bs_3[1] == 0xBB && bs_3[2] == 0xBF)// BOM头 EF BB BF UTF-8
+            else if (byteRead == 3 && head[0] == 0xEF && head[1] == 0xBB && head[2] == 0xBF)// BOM头 EF BB BF UTF-8
             {
                 using var mstream = new MemoryStream();
                 stream.CopyTo(mstream);
                 var txt_buffer = mstream.ToArray();
                 txt = Encoding.UTF8.GetString(txt_buffer);
             }
-            else if (byteRead >= 2 && (bs_3[0] == 0xFF && bs_3[1] == 0xFE))// BOM头 FF FE UCS-2（Little Endian）
+            else if (byteRead >= 2 && (head[0] == 0xFF && head[1] == 0xFE))// BOM头 FF FE UCS-2（Little Endian）
             {
                 using var mstream = new MemoryStream();
-                mstream.WriteByte(bs_3[2]);// 写入前3字节的第3个字节
+                mstream.WriteByte(head[2]);// 写入前3字节的第3个字节
                 stream.CopyTo(mstream);
                 var txt_buffer = mstream.ToArray();
                 txt = Encoding.Unicode.GetString(txt_buffer);
             }
-            else if (byteRead >= 2 && (bs_3[0] == 0xFE && bs_3[1] == 0xFF))// BOM头 FE FF UTF-16（big）
+            else if (byteRead >= 2 && (head[0] == 0xFE && head[1] == 0xFF))// BOM头 FE FF UTF-16（big）
             {
                 using var mstream = new MemoryStream();
-                mstream.WriteByte(bs_3[2]);// 写入前3字节的第3个字节
+                mstream.WriteByte(head[2]);// 写入前3字节的第3个字节
                 stream.CopyTo(mstream);
                 var txt_buffer = mstream.ToArray();
                 txt = Encoding.BigEndianUnicode.GetString(txt_buffer);
@@ -64,7 +64,7 @@ namespace net.syreRa.Helper
             {
                 // 没有头信息，那就使用缺省编码
                 using var mstream = new MemoryStream();
-                mstream.Write(bs_3.AsSpan(0, byteRead));
+                mstream.Write(head.AsSpan(0, byteRead));
                 stream.CopyTo(mstream);
                 var txt_buffer = mstream.ToArray();
                 txt = txt_buffer.TestEncoding(Encoding.UTF8).GetString(txt_buffer);
@@ -81,15 +81,15 @@ namespace net.syreRa.Helper
         public static string ReadStringAutoDecoding(this IEnumerable<byte> buffer)
         {
             var buffer_count = buffer.Count();
-            byte[] bs_3 = buffer.Take(3).ToArray();// 前3个字节
+            byte[] head = buffer.Take(3).ToArray();// 前3个字节
 
-            if (buffer_count >= 3 && bs_3[0] == 0xEF && bs_3[1] == 0xBF && bs_3[2] == 0xBD)
+            if (buffer_count >= 3 && head[0] == 0xEF && head[1] == 0xBF && head[2] == 0xBD)
                 return ReadStringAutoDecoding(buffer.Skip(3));
-            else if (buffer_count >= 3 && bs_3[0] == 0xEF && bs_3[1] == 0xBB && bs_3[2] == 0xBF)// BOM头 EF BB BF UTF-8
+            else if (buffer_count >= 3 && head[0] == 0xEF && head[1] == 0xBB && head[2] == 0xBF)// BOM头 EF BB BF UTF-8
                 return Encoding.UTF8.GetString(buffer.Skip(3).ToArray());
-            else if (buffer_count >= 2 && (bs_3[0] == 0xFF && bs_3[1] == 0xFE))// BOM头 FF FE UCS-2（Little Endian）
+            else if (buffer_count >= 2 && (head[0] == 0xFF && head[1] == 0xFE))// BOM头 FF FE UCS-2（Little Endian）
                 return Encoding.Unicode.GetString(buffer.Skip(2).ToArray());
-            else if (buffer_count >= 2 && (bs_3[0] == 0xFE && bs_3[1] == 0xFF))// BOM头 FE FF UTF-16（big）
+            else if (buffer_count >= 2 && (head[0] == 0xFE && head[1] == 0xFF))// BOM头 FE FF UTF-16（big）
                 return Encoding.BigEndianUnicode.GetString(buffer.Skip(2).ToArray());
 
             // 没有头信息，那就使用缺省编码

@@ -125,11 +125,11 @@ namespace net.syreRa.Models
         {
             if (string.IsNullOrWhiteSpace(strValue)) return;
             //匹配数字部分(带小数点或不带小数点)
-            var Match = regex.Match(this.strValue);
-            if (!Match.Success)
+            var match = regex.Match(this.strValue);
+            if (!match.Success)
                 throw new ArgumentOutOfRangeException(strValue);
-            string strNumber = Match.Groups[1].Value;
-            string strUnit = Match.Groups[3].Value;
+            string strNumber = match.Groups[1].Value;
+            string strUnit = match.Groups[3].Value;
             //处理长度值
             if (strNumber.Contains("."))
                 this.number = decimal.Parse(strNumber);

@@ -20,36 +20,33 @@ public class Downloader(HttpClient client)
     public async Task<FileData> DownloadStreamAsync(string urlToDownload, CancellationToken? cancellationToken = null)
     {
         string? tmpFileName = null;
-        string? ContentType = null;
+        string? contentType = null;
         var realDownload = await _client.GetAsync(urlToDownload, HttpCompletionOption.ResponseHeadersRead);
         realDownload.EnsureSuccessStatusCode();
         var httpHeaders = realDownload.Content.Headers;
 
-        if (httpHeaders.TryGetValues("Content-Type", out var c_type))
+        if (httpHeaders.TryGetValues("Content-Type", out var contentTypes))
         {
-            ContentType = c_type.FirstOrDefault();
+            contentType = contentTypes.FirstOrDefault();
         }
-        if (httpHeaders.TryGetValues("Content-Disposition", out var m_type))
+        if (httpHeaders.TryGetValues("Content-Disposition", out var dispositions))
         {
-            var m_item = m_type.Where(v => v.Contains("filename=", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-            if (!string.IsNullOrWhiteSpace(m_item) && FILENAME_REG.IsMatch(m_item))
+            var disposition = dispositions.Where(v => v.Contains("filename=", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+            if (!string.IsNullOrWhiteSpace(disposition) && FILENAME_REG.IsMatch(disposition))
             {
-                var m_match = FILENAME_REG.Match(m_item);
-                tmpFileName = m_match.Groups[1].Value;
+                tmpFileName = FILENAME_REG.Match(disposition).Groups[1].Value;
             }
         }
 
         // The token applies only to opening the body stream, not to the GetAsync call above.
         var stream = cancellationToken != null ? await realDownload.Content.ReadAsStreamAsync((CancellationToken)cancellationToken) : await realDownload.Content.ReadAsStreamAsync();
 
-        FileData data = new()
+        return new FileData
         {
             Data = stream,
             FileName = tmpFileName,
-            ContentType = ContentType
+            ContentType = contentType
         };
-
-        return data;
     }
 
     // 定义结构体

@@ -212,10 +212,10 @@ namespace net.syreRa.WebApi
                 o => o
                     .UseMySql(Configuration.GetSection(ConfigSectionName)[ConfigKey],
                         ServerVersion.AutoDetect(
-                            Configuration.GetSection(ConfigSectionName)[ConfigKey]), mySqlOptionsAction =>
+                            Configuration.GetSection(ConfigSectionName)[ConfigKey]), mySqlOptions =>
                         {
-                            mySqlOptionsAction.EnableStringComparisonTranslations(true);
-                            mySqlOptionsAction.EnableIndexOptimizedBooleanColumns(true);
+                            mySqlOptions.EnableStringComparisonTranslations(true);
+                            mySqlOptions.EnableIndexOptimizedBooleanColumns(true);
                         }).EnableSensitiveDataLogging(Environment?.IsProduction() == false).EnableDetailedErrors(true));
         }
 

@@ -22,8 +22,8 @@ namespace net.syreRa.WebApi.FrameworkExtensions
         public const string ClaimUserType = "userType";
         public const string ClaimUserName = "userName";
 
-        private static readonly ConcurrentDictionary<string, UserPermissionItem> USER_PREMISSION_LIST = new ConcurrentDictionary<string, UserPermissionItem>();
-        private static readonly object checkPermissonObj = new object();
+        private static readonly ConcurrentDictionary<string, UserPermissionItem> USER_PERMISSION_LIST = new ConcurrentDictionary<string, UserPermissionItem>();
+        private static readonly object checkPermissionObj = new object();
 
         public AuthorizationHandler(IUserPermissionCheck permissionCheck, ApiCallerFactory callerFactory)
         {
@@ -33,10 +33,9 @@ namespace net.syreRa.WebApi.FrameworkExtensions
 
         async Task IAuthorizationHandler.HandleAsync(AuthorizationHandlerContext context)
         {
-            object resouce=context.Resource;
-            if (resouce is DefaultHttpContext httpContext)
+            object resource=context.Resource;
+            if (resource is DefaultHttpContext httpContext)
             {
-                httpContext.Request.RouteValues.ToString();
                 if (!httpContext.Request.RouteValues.TryGetValue("controller", out object controller))
                 {
                     context.Fail();
@@ -57,7 +56,7 @@ namespace net.syreRa.WebApi.FrameworkExtensions
                     context.Fail();
                 }
             }
-            else if (resouce is AuthorizationFilterContext filterContext)
+            else if (resource is AuthorizationFilterContext filterContext)
             {
                 if (!filterContext.RouteData.Values.TryGetValue("controller", out object controller))
                 {
@@ -91,9 +90,9 @@ namespace net.syreRa.WebApi.FrameworkExtensions
             Console.WriteLine($"User/CheckUserPermission {strUserId}: {controller}/{action} = {data.Success}");
             if (data.Success)
             {
-                return await Task.FromResult(true);
+                return true;
             }
-            return await Task.FromResult(false);
+            return false;
         }
 
         public static bool CheckUserPermission(Func<string, MySqlParameter[], int> GetCount, int userId, string controller, string action, string permissionKey = "A")
@@ -102,8 +101,8 @@ namespace net.syreRa.WebApi.FrameworkExtensions
             {
                 return false;
             }
-            var cache_key = Md5Helper.MD5Encrypt(controller + "/" + action + ":" + userId + ":" + permissionKey, 1);
-            if (USER_PREMISSION_LIST.TryGetValue(cache_key, out UserPermissionItem item))
+            var cacheKey = Md5Helper.MD5Encrypt(controller + "/" + action + ":" + userId + ":" + permissionKey, 1);
+            if (USER_PERMISSION_LIST.TryGetValue(cacheKey, out UserPermissionItem item))
             {
                 if (item.ExpireTime > DateTime.UtcNow)
                 {
@@ -116,12 +115,12 @@ namespace net.syreRa.WebApi.FrameworkExtensions
                         new MySqlParameter("@Action", action),
                         new MySqlParameter("@PermissionKey", permissionKey)
                     };
-            lock (checkPermissonObj)
+            lock (checkPermissionObj)
             {
                 var count = GetCount("SELECT COUNT(0) `COUNT` FROM SYS_MODULE WHERE CONTROLLER = @Controller AND ACTION = @Action ", parameters);
                 if (count < 1)
                 {
-                    USER_PREMISSION_LIST[cache_key] = new UserPermissionItem { Data = true, ExpireTime = DateTime.UtcNow.AddMinutes(5) };
+                    USER_PERMISSION_LIST[cacheKey] = new UserPermissionItem { Data = true, ExpireTime = DateTime.UtcNow.AddMinutes(5) };
                     return true;
                 }
 
@@ -136,7 +135,7 @@ namespace net.syreRa.WebApi.FrameworkExtensions
 
                 item = new UserPermissionItem { Data = GetCount(RBACSql, parameters) > 0, ExpireTime = DateTime.UtcNow.AddDays(1) };
             }
-            USER_PREMISSION_LIST[cache_key] = item;
+            USER_PERMISSION_LIST[cacheKey] = item;
 
             return item.Data;
         }
