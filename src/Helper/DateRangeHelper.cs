@@ -174,7 +174,7 @@ namespace net.syreRa.Helper
                 case DateSliceTypes.Year:
                     {
                         yield return dateStart.ToUnixStampDateTime();
-                        dateStart = dateStart.AddDays(1 - dateStart.DayOfYear).AddYears(1); ;
+                        dateStart = dateStart.AddDays(1 - dateStart.DayOfYear).AddYears(1);
                         while (dateStart <= dateEnd)
                         {
                             yield return dateStart.ToUnixStampDateTime();

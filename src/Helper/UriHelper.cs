@@ -254,11 +254,9 @@ public static class UriHelper
                 "%2b"
             ))
             , '/');
-        int defaultPort;
-
         return new UriBuilder(oldUri)
         {
-            Port = oldUri.IsDefaultPort(out defaultPort) ? -1 : oldUri.Port,
+            Port = oldUri.IsDefaultPort(out _) ? -1 : oldUri.Port,
             Path = path
         }.ToString();
     }

@@ -116,12 +116,12 @@ namespace net.syreRa.Models
             {
                 return FileSize.Zero;
             }
-            else if ((d1 == null))
+            else if (d1 == null)
             {
                 // A null left operand acts as zero, so null minus 300 bytes gives -300.
                 return new FileSize(0 - d2.Bytes);
             }
-            else if ((d2 == null))
+            else if (d2 == null)
             {
                 return new FileSize(d1.Bytes);
             }
@@ -150,11 +150,11 @@ namespace net.syreRa.Models
             {
                 return FileSize.Zero;
             }
-            else if ((d1 == null))
+            else if (d1 == null)
             {
                 return new FileSize(d2.Bytes);
             }
-            else if ((d2 == null))
+            else if (d2 == null)
             {
                 return new FileSize(d1.Bytes);
             }
@@ -185,11 +185,11 @@ namespace net.syreRa.Models
             {
                 return false;
             }
-            else if ((d1 == null))
+            else if (d1 == null)
             {
                 return false;
             }
-            else if ((d2 == null))
+            else if (d2 == null)
             {
                 return true;
             }
@@ -205,11 +205,11 @@ namespace net.syreRa.Models
             {
                 return false;
             }
-            else if ((d1 == null))
+            else if (d1 == null)
             {
                 return true;
             }
-            else if ((d2 == null))
+            else if (d2 == null)
             {
                 return false;
             }

@@ -36,7 +36,7 @@ namespace net.syreRa.Repository
                     await redisClient.SetValueAsync(prefixedKey, data, seconds);
                     // Entries are appended, not deduplicated, so setting a key twice lists it
                     // twice.
-                    await redisClient.EnqueueAsync($"{allKeysList}", prefixedKey);
+                    await redisClient.EnqueueAsync(allKeysList, prefixedKey);
                 });
             }
             else
@@ -44,7 +44,7 @@ namespace net.syreRa.Repository
                 if (dependent != null)
                     await redisClient.EnqueueAsync(keyPrefix + "dependent:" + dependent.GetKey(), prefixedKey);
                 await redisClient.SetValueAsync(prefixedKey, data, seconds);
-                await redisClient.EnqueueAsync($"{allKeysList}", prefixedKey);
+                await redisClient.EnqueueAsync(allKeysList, prefixedKey);
             }
         }
 
@@ -71,7 +71,7 @@ namespace net.syreRa.Repository
             var depKey = dependent.GetKey();
             // Page 1 with size int.MaxValue reads the whole list at once; the entries are already
             // prefixed, so they are removed directly.
-            var pageSet = await Task.FromResult(redisClient.GetList(keyPrefix + "dependent:" + depKey, 1, int.MaxValue));
+            var pageSet = redisClient.GetList(keyPrefix + "dependent:" + depKey, 1, int.MaxValue);
             foreach (var c in pageSet.Items)
             {
                 if (!string.IsNullOrWhiteSpace(c))
@@ -83,7 +83,7 @@ namespace net.syreRa.Repository
 
         public async Task ClearAsync()
         {
-            var pageSet = await Task.FromResult(redisClient.GetList(allKeysList, 1, int.MaxValue));
+            var pageSet = redisClient.GetList(allKeysList, 1, int.MaxValue);
             foreach (var c in pageSet.Items)
             {
                 if (!string.IsNullOrWhiteSpace(c))

@@ -77,8 +77,7 @@ namespace net.syreRa.Models.Request
                 return (500, ResponseData.Error(e.Message));
             }
             if (string.IsNullOrWhiteSpace(strBody)) return (400, ResponseData.Error("参数错误"));
-            bool isPassCheck = CheckSign(this, strBody, secret);
-            if (!isPassCheck) return (401, ResponseData.Error("认证失败"));
+            if (!CheckSign(this, strBody, secret)) return (401, ResponseData.Error("认证失败"));
             if (Math.Abs(DatetimeHelper.GetUnixTimestampSeconds() - Time) > 300) return (401, ResponseData.Error("请求已过期"));
             return (200, ResponseData.Ok(strBody));
 

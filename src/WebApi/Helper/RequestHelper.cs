@@ -102,7 +102,6 @@ public static bool IsEquals(this HostString host, Uri uri)
     return uri.IsAbsoluteUri && host.Host.Equals(uri.Host, StringComparison.OrdinalIgnoreCase);
 }
 
-// Query helpers
     public static string? GetQueryValue(this HttpRequest request, string name, string? dv = null)
 {
         return GetQueryValue(request.Query, name, dv);

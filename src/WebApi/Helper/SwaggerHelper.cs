@@ -129,8 +129,7 @@ namespace net.syreRa.WebApi.Helper
 
         internal static IApiVersionDescriptionProvider GetApiVersionDescriptionProvider(this IServiceCollection services)
         {
-            var provider = services.BuildServiceProvider().GetService<IApiVersionDescriptionProvider>();
-            return provider;
+            return services.BuildServiceProvider().GetService<IApiVersionDescriptionProvider>();
         }
     }
 }
